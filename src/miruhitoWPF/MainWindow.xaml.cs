@@ -318,7 +318,7 @@ namespace WpfApplication1
                         try
                         {
                             BitmapImage bmpImage = new BitmapImage();
-                            FileStream stream = new FileStream(fileName, FileMode.Open);
+                            FileStream stream = new FileStream(fileName, FileMode.Open, FileAccess.Read);
                             bmpImage.BeginInit();
                             bmpImage.CacheOption = BitmapCacheOption.OnLoad;
                             bmpImage.CreateOptions = BitmapCreateOptions.None;
@@ -509,6 +509,7 @@ namespace WpfApplication1
                     while (mp.DownloadProgress < 1.0 || mp.NaturalVideoWidth == 0)
                     {
                         System.Threading.Thread.Sleep(100);
+                        Dispatcher.Invoke(DispatcherPriority.Background, new Action(() => { }));
                     }
 
                     var dv = new DrawingVisual();
