@@ -346,8 +346,8 @@ namespace WpfApplication1
                         mediaElement1.Visibility = System.Windows.Visibility.Hidden;
                         image1.Visibility = System.Windows.Visibility.Visible;
 
-                        clientWidth = ((BitmapImage)image1.Source).PixelWidth;
-                        clientHeight = ((BitmapImage)image1.Source).PixelHeight;
+                        clientWidth = bi.PixelWidth;
+                        clientHeight = bi.PixelHeight;
                         if (clientWidth > maxWidth)
                         {
                             clientWidth = maxWidth;
@@ -489,7 +489,7 @@ namespace WpfApplication1
             {
                 if (image1.Visibility == System.Windows.Visibility.Visible)
                 {
-                    Clipboard.SetImage((BitmapSource)((BitmapImage)image1.Source));
+                    Clipboard.SetImage((BitmapSource)image1.Source);
                 }
                 else if (mediaElement1.Visibility == System.Windows.Visibility.Visible)
                 {
