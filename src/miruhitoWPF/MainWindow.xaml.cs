@@ -264,7 +264,7 @@ namespace WpfApplication1
             ResetTransforms();
             battenGrid.Visibility = System.Windows.Visibility.Hidden;
 
-            double prevWindowWidth = window1.Width, prevWindwHeight = window1.Height;
+            double prevWindowWidth = window1.Width, prevWindowHeight = window1.Height;
             MovieAdjusted = true;
 
             if (fileName == "")
@@ -338,7 +338,7 @@ namespace WpfApplication1
                         if (workerEX != null)
                         {
                             ExceptionWhileLoadImage(workerEX, fileName);
-                            AfterLoadImage(fileName, new Size(prevWindowWidth, prevWindwHeight));
+                            AfterLoadImage(fileName, new Size(prevWindowWidth, prevWindowHeight));
                             return;
                         }
                         image1.Source = bi;
@@ -369,7 +369,7 @@ namespace WpfApplication1
 
                         originalSize.Width = bi.PixelWidth;
                         originalSize.Height = bi.PixelHeight;
-                        AfterLoadImage(fileName, new Size(prevWindowWidth, prevWindwHeight));
+                        AfterLoadImage(fileName, new Size(prevWindowWidth, prevWindowHeight));
 
 
                     };
@@ -393,14 +393,14 @@ namespace WpfApplication1
             }
             if (imageMode == false)
             {
-                AfterLoadImage(fileName, new Size(prevWindowWidth, prevWindwHeight));
+                AfterLoadImage(fileName, new Size(prevWindowWidth, prevWindowHeight));
             }
         }
         DispatcherTimer AdjusterTimer = null;
         private void AdjusterTimer_Tick(object sender, EventArgs e)
         {
-            Size borderSize = S_Util.GetClientSize.Get(this);
-            Size borderSize2 = new Size(this.RenderSize.Width - borderSize.Width, this.RenderSize.Height - borderSize.Height);
+            Size clientSize = S_Util.GetClientSize.Get(this);
+            Size borderSize = new Size(this.RenderSize.Width - clientSize.Width, this.RenderSize.Height - clientSize.Height);
 
             //このタイマー内で設定した値がMediaEndedイベントを惹起して
             //再帰的な呼び出し
@@ -418,8 +418,8 @@ namespace WpfApplication1
 
                 if (WindowState == System.Windows.WindowState.Normal)
                 {
-                    this.Width = mediaElement1.NaturalVideoWidth + borderSize2.Width;
-                    this.Height = mediaElement1.NaturalVideoHeight + borderSize2.Height;
+                    this.Width = mediaElement1.NaturalVideoWidth + borderSize.Width;
+                    this.Height = mediaElement1.NaturalVideoHeight + borderSize.Height;
                 }
                 FitToWindow();
                 AdjusterTimer.Stop();
@@ -470,10 +470,10 @@ namespace WpfApplication1
         {
             if (NowLoading)
                 return;
-            Size borderSize = S_Util.GetClientSize.Get(this);
-            Size borderSize2 = new Size(this.RenderSize.Width - borderSize.Width, this.RenderSize.Height - borderSize.Height);
-            Size screenSize = new Size(System.Windows.SystemParameters.WorkArea.Width - borderSize2.Width,
-                                        System.Windows.SystemParameters.WorkArea.Height - borderSize2.Height);
+            Size clientSize = S_Util.GetClientSize.Get(this);
+            Size borderSize = new Size(this.RenderSize.Width - clientSize.Width, this.RenderSize.Height - clientSize.Height);
+            Size screenSize = new Size(System.Windows.SystemParameters.WorkArea.Width - borderSize.Width,
+                                        System.Windows.SystemParameters.WorkArea.Height - borderSize.Height);
 
             Size tmpSIZE = new Size();
             // help
@@ -554,8 +554,8 @@ namespace WpfApplication1
                 {
                     tmpSIZE.Width = Math.Min(originalSize.Width, screenSize.Width);
                     tmpSIZE.Height = Math.Min(originalSize.Height, screenSize.Height);
-                    this.Width = tmpSIZE.Width + borderSize2.Width;
-                    this.Height = tmpSIZE.Height + borderSize2.Height;
+                    this.Width = tmpSIZE.Width + borderSize.Width;
+                    this.Height = tmpSIZE.Height + borderSize.Height;
                     grid1.Width = originalSize.Width;
                     grid1.Height = originalSize.Height;
 
@@ -569,8 +569,8 @@ namespace WpfApplication1
 
                     if (WindowState == System.Windows.WindowState.Normal)
                     {
-                        this.Width = mediaElement1.NaturalVideoWidth + borderSize2.Width;
-                        this.Height = mediaElement1.NaturalVideoHeight + borderSize2.Height;
+                        this.Width = mediaElement1.NaturalVideoWidth + borderSize.Width;
+                        this.Height = mediaElement1.NaturalVideoHeight + borderSize.Height;
                     }
                 }
                 FitToWindow();
@@ -583,8 +583,8 @@ namespace WpfApplication1
                 {
                     tmpSIZE.Width = originalSize.Width * screenSize.Height / originalSize.Height;
                     tmpSIZE.Height = screenSize.Height;
-                    this.Width = tmpSIZE.Width + borderSize2.Width;
-                    this.Height = tmpSIZE.Height + borderSize2.Height;
+                    this.Width = tmpSIZE.Width + borderSize.Width;
+                    this.Height = tmpSIZE.Height + borderSize.Height;
                     grid1.Width = tmpSIZE.Width;
                     grid1.Height = tmpSIZE.Height;
 
@@ -596,8 +596,8 @@ namespace WpfApplication1
                 {
                     tmpSIZE.Width = mediaElement1.NaturalVideoWidth * screenSize.Height / mediaElement1.NaturalVideoHeight;
                     tmpSIZE.Height = screenSize.Height;
-                    this.Width = tmpSIZE.Width + borderSize2.Width;
-                    this.Height = tmpSIZE.Height + borderSize2.Height;
+                    this.Width = tmpSIZE.Width + borderSize.Width;
+                    this.Height = tmpSIZE.Height + borderSize.Height;
                     grid1.Width = tmpSIZE.Width;
                     grid1.Height = tmpSIZE.Height;
                     this.Top = System.Windows.SystemParameters.WorkArea.Top;
@@ -612,8 +612,8 @@ namespace WpfApplication1
                 {
                     tmpSIZE.Height = originalSize.Height * screenSize.Width / originalSize.Width;
                     tmpSIZE.Width = screenSize.Width;
-                    this.Width = tmpSIZE.Width + borderSize2.Width;
-                    this.Height = tmpSIZE.Height + borderSize2.Height;
+                    this.Width = tmpSIZE.Width + borderSize.Width;
+                    this.Height = tmpSIZE.Height + borderSize.Height;
                     if (this.Height > System.Windows.SystemParameters.WorkArea.Height)
                     {
                         this.Height = System.Windows.SystemParameters.WorkArea.Height;
@@ -631,8 +631,8 @@ namespace WpfApplication1
                 {
                     tmpSIZE.Height = mediaElement1.NaturalVideoHeight * screenSize.Width / mediaElement1.NaturalVideoWidth;
                     tmpSIZE.Width = screenSize.Width;
-                    this.Width = tmpSIZE.Width + borderSize2.Width;
-                    this.Height = tmpSIZE.Height + borderSize2.Height;
+                    this.Width = tmpSIZE.Width + borderSize.Width;
+                    this.Height = tmpSIZE.Height + borderSize.Height;
                     grid1.Width = tmpSIZE.Width;
                     grid1.Height = tmpSIZE.Height;
                     this.Left = System.Windows.SystemParameters.WorkArea.Left;
